@@ -130,7 +130,7 @@ namespace PdfSignerService
                 ctx.Response.ContentType = "application/pdf";
 
                 // *** BITNO: pošalji stvarni stored filename u zaglavlju ***
-                ctx.Response.AddHeader("X-Signed-File-Name", storedFileName);               
+                ctx.Response.AddHeader("X-Signed-File-Name", storedFileName ?? "");               
                 ctx.Response.AddHeader("Access-Control-Expose-Headers", "X-Signed-File-Name");
                 ctx.Response.AddHeader("Content-Disposition", $"attachment; filename=\"{storedFileName}\"");
 
