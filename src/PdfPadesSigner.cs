@@ -154,15 +154,17 @@ namespace PdfSignerService
 
         private static X509Certificate[] BuildBouncyCastleChain(X509Certificate2 cert)
         {
-            var chain = new X509Chain();
-            chain.Build(cert);
-
-            var bcChain = new List<X509Certificate>();
-            foreach (var elem in chain.ChainElements)
+            using (var chain = new X509Chain())
             {
-                bcChain.Add(DotNetUtilities.FromX509Certificate(elem.Certificate));
+                chain.Build(cert);
+
+                var bcChain = new List<X509Certificate>();
+                foreach (var elem in chain.ChainElements)
+                {
+                    bcChain.Add(DotNetUtilities.FromX509Certificate(elem.Certificate));
+                }
+                return bcChain.ToArray();
             }
-            return bcChain.ToArray();
         }
 
         private sealed class X509CertificateExternalSignature : IExternalSignature
@@ -229,7 +231,7 @@ namespace PdfSignerService
             {
                 var reader = new PdfReader(inStream);
                 var writer = new PdfWriter(outStream);
-                var pdfDoc = new PdfDocument(reader, writer);
+                var pdfDoc = new PdfDocument(reader, writer, new StampingProperties().UseAppendMode());
 
                 // 1. Dodaj novu info/QR stranicu na sam kraj
                 var newPage = pdfDoc.AddNewPage(PageSize.A4);

@@ -73,16 +73,27 @@ namespace ZenveRio.Tests
 
             byte[] signed = response.Content.ReadAsByteArrayAsync().Result;
             Assert.Equal(3, PdfReader.Open(new MemoryStream(signed), PdfDocumentOpenMode.Import).PageCount);
-            string text = Encoding.GetEncoding(28591).GetString(signed);
-            Assert.Matches(@"/SubFilter\s*/ETSI\.CAdES\.detached", text);
-
-            var range = Regex.Match(text, @"/ByteRange\s*\[(\d+) (\d+) (\d+) (\d+)").Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+            Assert.Matches(@"/SubFilter\s*/ETSI\.CAdES\.detached", Encoding.GetEncoding(28591).GetString(signed));
+            var range = AssertFirstSignatureValid(signed);
             Assert.Equal(signed.Length, range[2] + range[3]);
-            byte[] content = signed.Take(range[1]).Concat(signed.Skip(range[2])).ToArray();
+            Assert.Contains("Odabran certifikat: Subject=CN=Test Potpisnik", File.ReadAllText("zenverio_log.txt"));
+
+            // Signing the signed PDF again keeps its first signature valid.
+            var again = Sign(signed, "https://example.test/docs", SignedName(response));
+            Assert.Equal(HttpStatusCode.OK, again.StatusCode);
+            AssertFirstSignatureValid(again.Content.ReadAsByteArrayAsync().Result);
+        }
+
+        // Checks the signature whose /ByteRange stands first in the file against the test certificate.
+        int[] AssertFirstSignatureValid(byte[] signed)
+        {
+            string text = Encoding.GetEncoding(28591).GetString(signed);
+            var range = Regex.Match(text, @"/ByteRange\s*\[(\d+) (\d+) (\d+) (\d+)").Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+            byte[] content = signed.Take(range[1]).Concat(signed.Skip(range[2]).Take(range[3])).ToArray();
             var cms = new CmsSignedData(new CmsProcessableByteArray(content), Hex.Decode(text.Substring(range[1] + 1, range[2] - range[1] - 2)));
             var certificate = new X509CertificateParser().ReadCertificate(File.ReadAllBytes(_program.CertFile));
             Assert.True(cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single().Verify(certificate));
-            Assert.Contains("Odabran certifikat: Subject=CN=Test Potpisnik", File.ReadAllText("zenverio_log.txt"));
+            return range;
         }
 
         [Fact]

@@ -42,17 +42,27 @@ namespace iText.Kernel.Pdf
 
     public class StampingProperties
     {
-        // The stand-in always writes the whole file, which holds the same content as an appended update.
-        public StampingProperties UseAppendMode() => this;
+        internal bool AppendMode;
+        public StampingProperties UseAppendMode() { AppendMode = true; return this; }
     }
 
     public class PdfDocument
     {
         internal readonly PdfSharp.Pdf.PdfDocument Document;
         readonly PdfWriter _writer;
+        readonly byte[] _original;
 
-        public PdfDocument(PdfReader reader, PdfWriter writer)
+        public PdfDocument(PdfReader reader, PdfWriter writer) : this(reader, writer, new StampingProperties()) { }
+
+        public PdfDocument(PdfReader reader, PdfWriter writer, StampingProperties properties)
         {
+            if (properties.AppendMode)
+            {
+                var original = new MemoryStream();
+                reader.Stream.CopyTo(original);
+                _original = original.ToArray();
+                reader.Stream.Position = 0;
+            }
             Document = PdfSharp.Pdf.IO.PdfReader.Open(reader.Stream, PdfDocumentOpenMode.Modify);
             _writer = writer;
         }
@@ -67,7 +77,16 @@ namespace iText.Kernel.Pdf
 
         public int GetNumberOfPages() => Document.PageCount;
 
-        public void Close() => Document.Save(_writer.Stream, false);
+        public void Close() => Save(_writer.Stream);
+
+        // In append mode the original bytes stay as they are and a whole new revision follows them,
+        // so the signatures over those bytes stay valid.
+        internal void Save(Stream stream)
+        {
+            if (_original != null)
+                stream.Write(_original, 0, _original.Length);
+            Document.Save(stream, false);
+        }
     }
 
     public class PdfPage

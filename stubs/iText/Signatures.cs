@@ -59,7 +59,7 @@ namespace iText.Signatures
 
         public PdfSigner(PdfReader reader, Stream outputStream, StampingProperties properties)
         {
-            _document = new PdfDocument(reader, null);
+            _document = new PdfDocument(reader, null, properties);
             _output = outputStream;
         }
 
@@ -133,7 +133,7 @@ namespace iText.Signatures
             byte[] pdf;
             using (var saved = new MemoryStream())
             {
-                document.Save(saved, false);
+                _document.Save(saved);
                 pdf = saved.ToArray();
             }
             string latin1 = Encoding.GetEncoding(28591).GetString(pdf);
