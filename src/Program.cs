@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using PdfSignerService;
 using System.Windows.Forms;
 using System.Drawing;
 
