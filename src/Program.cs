@@ -36,11 +36,11 @@ namespace PdfSignerService
 
             // Dodaj context menu
             var menu = new ContextMenuStrip();
-            menu.Items.Add("Servis radi", null, (s, e) => { MessageBox.Show("ZenveRio radi na http://127.0.0.1:54321/"); });
+            menu.Items.Add("Servis radi", null, (s, e) => { MessageBox.Show("ZenveRio radi na " + Url); });
             menu.Items.Add("Izlaz", null, (s, e) => { trayIcon.Visible = false; Application.Exit(); });
 
             trayIcon.ContextMenuStrip = menu;
-            trayIcon.DoubleClick += (s, e) => { MessageBox.Show("ZenveRio radi na http://127.0.0.1:54321/"); };
+            trayIcon.DoubleClick += (s, e) => { MessageBox.Show("ZenveRio radi na " + Url); };
 
             Application.Run();
         }
