@@ -30,23 +30,23 @@ namespace PdfSignerService
             string finalUrl = null, storedFileName = null;
             if (!string.IsNullOrWhiteSpace(pdfFolder))
             {
-                // a) uzmi samo ime datoteke
+                // uzmi samo ime datoteke
                 var baseName = fileName;
                 if (string.IsNullOrWhiteSpace(baseName)) baseName = "dokument.pdf";
                 baseName = System.IO.Path.GetFileName(baseName);                  // bez foldera
                 if (!baseName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                     baseName += ".pdf";
 
-                // b) dodaj _signed
+                // dodaj _signed
                 string fileNameNoExt = System.IO.Path.GetFileNameWithoutExtension(baseName);
                 if (!fileNameNoExt.EndsWith("_signed", StringComparison.OrdinalIgnoreCase))
                     fileNameNoExt += "_signed";
 
-                // d) GUID za unikatni storedName
+                // GUID za unikatni storedName
                 string rand = Guid.NewGuid().ToString("N");
                 storedFileName = fileNameNoExt + "_" + rand + ".pdf";              // npr. Ponuda_signed_f36cfa23...
 
-                // e) sastavi konačni URL (slash normalizuj)
+                // sastavi konačni URL (slash normalizuj)
                 finalUrl = pdfFolder.TrimEnd('/') + "/" + storedFileName;
             }
 
